@@ -38,7 +38,7 @@ public class LicenseResult
 // ================= VERIFIER =================
 public static class LicenseManager
 {
-    public const string ServerUrl = "https://license-server.example";
+    public static string ServerUrl => Environment.GetEnvironmentVariable("DORTERO_LICENSE_SERVER") ?? "https://license-server.example";
 
     private static readonly HttpClient _httpClient = new()
     {
