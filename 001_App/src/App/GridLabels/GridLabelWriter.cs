@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using DorteRo.Core.Settings;
 using Localization;
 
 namespace App.GridLabels
@@ -41,14 +42,14 @@ namespace App.GridLabels
         /// <summary>
         /// Категории элементов, которые обрабатываются при простановке.
         /// </summary>
-        public static List<(string DisplayName, BuiltInCategory Category)> CategoryTargets => HelperHost.SettingsHost.Categories();
+        public static List<(string DisplayName, BuiltInCategory Category)> CategoryTargets => DorteRoSettings.Categories();
 
         public GridLabelWriter(Document document)
         {
             _document = document;
             // Settings are loaded before the grid scan because categories and factors read later
             // come from this host.
-            HelperHost.SettingsHost.Load();
+            DorteRoSettings.Load();
 
             // Заполним словарь осей один раз, чтобы запущенный проход не зависел от изменений после начала операции
             CollectGridLines();
@@ -633,7 +634,7 @@ namespace App.GridLabels
             var startGap = startCoord - lhs;
             var endGap = rhs - endCoord;
 
-            var maxLocalMul = HelperHost.SettingsHost.DataStore().WallThicknessFactor;
+            var maxLocalMul = DorteRoSettings.Current.WallThicknessFactor;
             // Both gaps must exceed factor × thickness plus tolerance to report the pair; e.g.
             // factor 2, thickness 0.8 ft gives a threshold of about 1.6016 ft.
             var threshold = maxLocalMul * wallThickness + Tolerance;
@@ -725,7 +726,7 @@ namespace App.GridLabels
 
             var outer = isStart ? outside.Max() : outside.Min();
             var outerDistance = Math.Abs(outer - anchor);
-            var overhangFactor = HelperHost.SettingsHost.DataStore().AxisOverhangFactor;
+            var overhangFactor = DorteRoSettings.Current.AxisOverhangFactor;
 
             // The inside axis is kept unless it is farther than overhangFactor times the outer
             // axis distance; e.g. factor 0.5, outer 4 ft away, keeps inside axes up to about 2 ft.
