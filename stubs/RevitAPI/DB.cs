@@ -34,10 +34,8 @@ namespace Autodesk.Revit.DB
 
     public enum WallKind
     {
-        Unknown = -1,
-        Basic = 0,
-        Curtain = 1,
-        Stacked = 2
+        Basic,
+        Curtain
     }
 
     public class ElementId : IEquatable<ElementId>
@@ -87,19 +85,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
 
-        public Transaction(Document document, string name)
-        {
-            _document = document;
-            Name = name;
-        }
+        public Transaction(Document document, string name) => _document = document;
 
-        public string Name { get; }
-
-        public void Start()
-        {
-            if (_document.IsModifiable) throw new InvalidOperationException("A transaction is already open.");
-            _document.IsModifiable = true;
-        }
+        public void Start() => _document.IsModifiable = true;
 
         public void Commit() => _document.IsModifiable = false;
 
@@ -291,7 +279,6 @@ namespace Autodesk.Revit.DB
         {
             double dx = end.X - start.X, dy = end.Y - start.Y, dz = end.Z - start.Z;
             var length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
-            if (length == 0) throw new ArgumentException("The end points of a line must differ.");
             return new Line(start, new XYZ(dx / length, dy / length, dz / length));
         }
     }

@@ -7,8 +7,7 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode
     {
-        Manual,
-        ReadOnly
+        Manual
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -24,9 +23,7 @@ namespace Autodesk.Revit.UI
 {
     public enum Result
     {
-        Failed = -1,
-        Succeeded = 0,
-        Cancelled = 1
+        Succeeded
     }
 
     public interface IExternalCommand
