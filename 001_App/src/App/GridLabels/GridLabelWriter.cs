@@ -440,7 +440,7 @@ namespace App.GridLabels
         /// <summary>
         /// Возвращает отметку низа и верха элемента.
         /// Для стен — уровень основания со смещением и верхняя зависимость со смещением (или неприсоединённая высота),
-        /// для остальных элементов — bounding box, а без него — смещения уровней семейства.
+        /// для остальных элементов — bounding box, а без него — уровни семейства со смещениями.
         /// </summary>
         private (double? BottomZ, double? TopZ) TryGetElementVerticalOffsets(Element element, BoundingBoxXYZ? bbox)
         {
@@ -489,12 +489,21 @@ namespace App.GridLabels
             var bottomParam =
                 element.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
 
+            var topLevelId =
+                element.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)?.AsElementId()
+                ?? ElementId.InvalidElementId;
+            var baseLevelId =
+                element.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM)?.AsElementId()
+                ?? ElementId.InvalidElementId;
+
+            // The offsets are relative to the family's levels, so the levels' elevations are added.
             if (topParam != null && bottomParam != null &&
-                topParam.HasValue && bottomParam.HasValue)
+                topParam.HasValue && bottomParam.HasValue &&
+                _document.GetElement(topLevelId) is Level topFamilyLevel &&
+                _document.GetElement(baseLevelId) is Level baseFamilyLevel)
             {
-                // These offsets are relative to the family's levels, not absolute, so they are not
-                // on the same scale as bounding-box Z values.
-                return (bottomParam.AsDouble(), topParam.AsDouble());
+                return (baseFamilyLevel.Elevation + bottomParam.AsDouble(),
+                    topFamilyLevel.Elevation + topParam.AsDouble());
             }
 
             return (null, null);
