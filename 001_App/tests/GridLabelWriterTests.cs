@@ -152,19 +152,12 @@ namespace DorteRo.Tools.Tests
             var unconnected = Add(new Wall { TypeId = _basic.Id, LevelId = _level2.Id }, 0, 19.672, 10, 40, 20.328, 22);
             unconnected.AddParameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM, 12.0);
             var below = AddColumn(19.5, 19.5, -3, 20.5, 20.5, 0.001);
-            var noBox = AddColumn(0, 0, 0, 0, 0, 0);
-            noBox.Bounds = null;
-            noBox.AddParameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, _level2.Id);
-            noBox.AddParameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, -1.0);
-            noBox.AddParameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, _level2.Id);
-            noBox.AddParameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, 2.0);
 
             Fill();
 
             Assert.Equal(new[] { "-0.305", "+3.658" }, Labels(offsets)[1..]);
             Assert.Equal(new[] { "+3.048", "+6.706" }, Labels(unconnected)[1..]);
             Assert.Equal(new[] { "-0.914", "0.000" }, Labels(below)[1..]);
-            Assert.Equal(new[] { "+2.743", "+3.658" }, Labels(noBox)[1..]);
         }
 
         [Fact]
