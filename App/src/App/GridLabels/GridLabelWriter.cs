@@ -48,21 +48,21 @@ namespace App.GridLabels
         {
             _document = document;
             // Settings are loaded before the grid scan because categories and factors read later
-            // come from this host.
+            // come from them.
             DorteRoSettings.Load();
 
             // Заполним словарь осей один раз, чтобы запущенный проход не зависел от изменений после начала операции
             CollectGridLines();
         }
 
-        private readonly List<double> _verticalSpacings = new List<double>();
+        private readonly List<double> _verticalAxisCoords = new List<double>();
 
-        private readonly Dictionary<double, string> _verticalSpacingLabels =
+        private readonly Dictionary<double, string> _verticalAxisLabels =
             new Dictionary<double, string>();
 
-        private readonly List<double> _horizontalSpacings = new List<double>();
+        private readonly List<double> _horizontalAxisCoords = new List<double>();
 
-        private readonly Dictionary<double, string> _horizontalSpacingLabels =
+        private readonly Dictionary<double, string> _horizontalAxisLabels =
             new Dictionary<double, string>();
 
         /// <summary>
@@ -92,38 +92,38 @@ namespace App.GridLabels
                 if (Math.Abs(direction.Y) > Math.Abs(direction.X))
                 {
                     // Вертикальная ось
-                    if (!_verticalSpacingLabels.ContainsKey(origin.X))
+                    if (!_verticalAxisLabels.ContainsKey(origin.X))
                     {
-                        _verticalSpacings.Add(origin.X);
-                        _verticalSpacingLabels[origin.X] = name;
+                        _verticalAxisCoords.Add(origin.X);
+                        _verticalAxisLabels[origin.X] = name;
                     }
                 }
                 else
                 {
                     // Горизонтальная ось
-                    if (!_horizontalSpacingLabels.ContainsKey(origin.Y))
+                    if (!_horizontalAxisLabels.ContainsKey(origin.Y))
                     {
-                        _horizontalSpacings.Add(origin.Y);
-                        _horizontalSpacingLabels[origin.Y] = name;
+                        _horizontalAxisCoords.Add(origin.Y);
+                        _horizontalAxisLabels[origin.Y] = name;
                     }
                 }
             }
 
             // The coordinate lists are sorted after collection, but the label lookups rely only on
             // the dictionaries; both must stay in step for every key.
-            _verticalSpacings.Sort();
-            _horizontalSpacings.Sort();
+            _verticalAxisCoords.Sort();
+            _horizontalAxisCoords.Sort();
         }
 
         /// <summary>
         /// Проставляет (или очищает) параметры всем элементам модели и возвращает сводку.
         /// </summary>
-        public string BuildSummary(bool skipNonModelParts)
+        public string BuildSummary(bool fill)
         {
-            var message = skipNonModelParts
+            var message = fill
                 ? StringTable.GetString77()
                 : StringTable.GetString76();
-            var label = skipNonModelParts
+            var label = fill
                 ? StringTable.GetString79()
                 : StringTable.GetString78();
 
@@ -133,7 +133,7 @@ namespace App.GridLabels
             var errorReports = new List<string>();
             var totalTagged = 0;
 
-            using var transaction = new Transaction(_document, skipNonModelParts
+            using var transaction = new Transaction(_document, fill
                 ? StringTable.GetString81()
                 : StringTable.GetString80());
 
@@ -153,10 +153,10 @@ namespace App.GridLabels
                 foreach (var element in elements)
                 {
                     // The flag selects between filling values and clearing them; both share the
-                    // same skip and error rules for vertical slabs and read-only parameters.
-                    var success = skipNonModelParts
-                        ? TryTagElementForModel(element, errorReports)
-                        : TryTagElement(element, errorReports);
+                    // same skip and error rules for curtain walls and read-only parameters.
+                    var success = fill
+                        ? TryFillElement(element, errorReports)
+                        : TryClearElement(element, errorReports);
 
                     if (success)
                     {
@@ -193,9 +193,9 @@ namespace App.GridLabels
         /// <summary>
         /// Очищает параметры одного элемента.
         /// </summary>
-        private bool TryTagElement(Element element, List<string> errors)
+        private bool TryClearElement(Element element, List<string> errors)
         {
-            if (IsVerticalSlab(element))
+            if (IsCurtainWall(element))
             {
                 return false;
             }
@@ -232,11 +232,11 @@ namespace App.GridLabels
         }
 
         /// <summary>
-        /// Пытается проставить параметры только конструктивным элементам модели.
+        /// Проставляет параметры одного элемента.
         /// </summary>
-        private bool TryTagElementForModel(Element element, List<string> errors)
+        private bool TryFillElement(Element element, List<string> errors)
         {
-            if (IsVerticalSlab(element))
+            if (IsCurtainWall(element))
             {
                 return false;
             }
@@ -258,14 +258,14 @@ namespace App.GridLabels
             }
 
             // Определяем границы элемента для расчёта: для сборок используем объединённый bounding box всех членов
-            BoundingBoxXYZ bbox = element is AssemblyInstance assembly
+            BoundingBoxXYZ? bbox = element is AssemblyInstance assembly
                 ? TryGetAssemblyBounds(assembly)
                 : element.get_BoundingBox(null);
             // Elevations are required; an element whose bottom or top cannot be found gets no
             // values at all, even if its axes could be found.
-            var (levelZ, elevationZ) = TryGetElementVerticalOffsets(element, bbox);
+            var (bottomZ, topZ) = TryGetElementVerticalOffsets(element, bbox);
 
-            if (!levelZ.HasValue || !elevationZ.HasValue)
+            if (!bottomZ.HasValue || !topZ.HasValue)
             {
                 errors.Add($"{StringTable.GetString95()}{element.Id}{StringTable.GetString102()}");
                 return false;
@@ -302,19 +302,19 @@ namespace App.GridLabels
                     // Вдоль длинной стороны берём диапазон осей, вдоль короткой — одну ось или пару соседних.
                     if (xMax - xMin >= yMax - yMin)
                     {
-                        fromXSpacings = DetermineSpacingLabels(xMin, xMax, _verticalSpacings, _verticalSpacingLabels, wallThickness, isVertical: true);
-                        fromYSpacings = DetermineSpacingLabelsInRange(yMin, yMax, _horizontalSpacings, _horizontalSpacingLabels, wallThickness, isVertical: false);
+                        fromXSpacings = DetermineSpacingLabels(xMin, xMax, _verticalAxisCoords, _verticalAxisLabels, wallThickness, isVertical: true);
+                        fromYSpacings = DetermineSpacingLabelsInRange(yMin, yMax, _horizontalAxisCoords, _horizontalAxisLabels, wallThickness, isVertical: false);
                     }
                     else
                     {
-                        fromXSpacings = DetermineSpacingLabelsInRange(xMin, xMax, _verticalSpacings, _verticalSpacingLabels, wallThickness, isVertical: true);
-                        fromYSpacings = DetermineSpacingLabels(yMin, yMax, _horizontalSpacings, _horizontalSpacingLabels, wallThickness, isVertical: false);
+                        fromXSpacings = DetermineSpacingLabelsInRange(xMin, xMax, _verticalAxisCoords, _verticalAxisLabels, wallThickness, isVertical: true);
+                        fromYSpacings = DetermineSpacingLabels(yMin, yMax, _horizontalAxisCoords, _horizontalAxisLabels, wallThickness, isVertical: false);
                     }
                 }
                 else
                 {
-                    fromXSpacings = DetermineSpacingLabels(xMin, xMax, _verticalSpacings, _verticalSpacingLabels, wallThickness, isVertical: true);
-                    fromYSpacings = DetermineSpacingLabels(yMin, yMax, _horizontalSpacings, _horizontalSpacingLabels, wallThickness, isVertical: false);
+                    fromXSpacings = DetermineSpacingLabels(xMin, xMax, _verticalAxisCoords, _verticalAxisLabels, wallThickness, isVertical: true);
+                    fromYSpacings = DetermineSpacingLabels(yMin, yMax, _horizontalAxisCoords, _horizontalAxisLabels, wallThickness, isVertical: false);
                 }
 
                 // Both directions found are joined with a separator; otherwise whichever exists is
@@ -334,8 +334,8 @@ namespace App.GridLabels
             try
             {
                 axisParam.Set(axisValue);
-                bottomParam.Set(FormatElevation(levelZ.Value));
-                topParam.Set(FormatElevation(elevationZ.Value));
+                bottomParam.Set(FormatElevation(bottomZ.Value));
+                topParam.Set(FormatElevation(topZ.Value));
                 return true;
             }
             catch (Exception ex)
@@ -348,7 +348,7 @@ namespace App.GridLabels
         /// <summary>
         /// Витражи и стены без типа не получают параметры.
         /// </summary>
-        private bool IsVerticalSlab(Element element)
+        private bool IsCurtainWall(Element element)
         {
             if (element is Wall wall)
             {
@@ -605,11 +605,9 @@ namespace App.GridLabels
                 return string.Empty;
             }
 
-            var tolerance = Tolerance;
-
             var mid = 0.5 * (startCoord + endCoord);
             var overlaps = axisCoords
-                .Where(axis => startCoord - tolerance <= axis && axis <= endCoord + tolerance)
+                .Where(axis => startCoord - Tolerance <= axis && axis <= endCoord + Tolerance)
                 .ToList();
 
             // An axis crossing the short side wins, choosing the one closest to the middle, e.g.
@@ -620,39 +618,37 @@ namespace App.GridLabels
                 return labels[nearest];
             }
 
-            var inRange = axisCoords
-                .Where(axis => axis < startCoord - tolerance)
+            var below = axisCoords
+                .Where(axis => axis < startCoord - Tolerance)
                 .ToList();
-            var outRange = axisCoords
-                .Where(axis => axis > endCoord + tolerance)
+            var above = axisCoords
+                .Where(axis => axis > endCoord + Tolerance)
                 .ToList();
 
             // With axes only on one side, the closest of them is returned alone.
-            if (inRange.Count == 0 && outRange.Count > 0)
+            if (below.Count == 0 && above.Count > 0)
             {
-                return labels[outRange.Min()];
+                return labels[above.Min()];
             }
 
-            if (outRange.Count == 0 && inRange.Count > 0)
+            if (above.Count == 0 && below.Count > 0)
             {
-                return labels[inRange.Max()];
+                return labels[below.Max()];
             }
 
-            var lhs = inRange.Max();
-            var rhs = outRange.Min();
+            var lhs = below.Max();
+            var rhs = above.Min();
             var startGap = startCoord - lhs;
             var endGap = rhs - endCoord;
 
-            var maxLocalMul = DorteRoSettings.Current.WallThicknessFactor;
+            var wallThicknessFactor = DorteRoSettings.Current.WallThicknessFactor;
             // Both gaps must exceed factor × thickness plus tolerance to report the pair; e.g.
             // factor 2, thickness 0.8 ft gives a threshold of about 1.6016 ft.
-            var threshold = maxLocalMul * wallThickness + Tolerance;
+            var threshold = wallThicknessFactor * wallThickness + Tolerance;
 
             if (startGap > threshold && endGap > threshold)
             {
-                var a = labels[lhs];
-                var b = labels[rhs];
-                return JoinSpacings(a, b, isVertical);
+                return JoinSpacings(labels[lhs], labels[rhs], isVertical);
             }
 
             // When either gap is within the threshold, pick the nearer axis
@@ -685,8 +681,8 @@ namespace App.GridLabels
                 return DetermineEdgeSpacingLabels(startCoord, endCoord, axisCoords, labels, isVertical);
             }
 
-            var first = DetermineEdgeDorteRoel(startCoord, true, inside, axisCoords, labels, wallThickness);
-            var last = DetermineEdgeDorteRoel(endCoord, false, inside, axisCoords, labels, wallThickness);
+            var first = DetermineEdgeLabel(startCoord, true, inside, axisCoords, labels, wallThickness);
+            var last = DetermineEdgeLabel(endCoord, false, inside, axisCoords, labels, wallThickness);
 
             return JoinSpacings(first, last, isVertical);
         }
@@ -694,7 +690,7 @@ namespace App.GridLabels
         /// <summary>
         /// Выбирает ось для края отрезка: ближайшую внутреннюю или, если она далеко, ближайшую внешнюю.
         /// </summary>
-        private string DetermineEdgeDorteRoel(
+        private string DetermineEdgeLabel(
             double anchor,
             bool isStart,
             List<double> candidates,
