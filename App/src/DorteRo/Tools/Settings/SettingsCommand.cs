@@ -218,8 +218,8 @@ namespace DorteRo.Tools.Settings
 
             // A null stored list is treated as empty, so a first run starts with every box
             // unticked.
-            var selectedIds = new System.Collections.Generic.HashSet<string>(
-                current.SelectedCategories ?? new System.Collections.Generic.List<string>());
+            var selectedIds = new HashSet<string>(
+                current.SelectedCategories ?? new List<string>());
 
             foreach (var (displayName, builtInCat, _) in cats)
             {
